@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using TunyNet.Data.Utils;
 using SpaceBuilder.Components;
 using SpaceBuilder.Configuration;
