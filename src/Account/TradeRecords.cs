@@ -193,8 +193,8 @@ namespace SpaceBuilder.Pay.Account
 
                 TradeRecordDataProvider dao = TradeRecordDataProvider.Instance();
                 dao.CreateDeleteTradeRecord(tradeRecord, TunyNet.Common.DataProviderAction.Delete);
-                // The list caches are left as they are, so cached pages can still show the deleted
-                // trade for up to five minutes.
+                RemoveTradeRecordsCache(tradeRecord.UserID);
+                RemoveTradeRecordsCache(-1);
                 TunyNet.Caching.WebCache.Remove(String.Format("TradeRecord:{0}", tradeRecord.OrderNumber));
             }
         }
