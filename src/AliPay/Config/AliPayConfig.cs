@@ -13,11 +13,14 @@ namespace SpaceBuilder.Pay.AliPay.Config
         public const string Notify_url = "http://pay.shop.example/Pay/AliPayNotify.aspx";
 
         public const string PayToUrlPrefix = "https://www.alipay.com/cooperate/gateway.do?";
+        /// <summary>
+        /// 通知验证地址：appSettings 中的 AliPayNotifyQueryUrlPrefix，未设置时为 PayToUrlPrefix
+        /// </summary>
         public static string NotifyQueryUrlPrefix
         {
             get
             {
-                return PayToUrlPrefix;
+                return System.Configuration.ConfigurationManager.AppSettings["AliPayNotifyQueryUrlPrefix"] ?? PayToUrlPrefix;
             }
         }
 
