@@ -299,8 +299,8 @@ namespace SpaceBuilder.Pay.Stubs
                     if (length == 0)
                         return DBNull.Value;
                     if (type == 0x6D)
-                        return length == 4 ? reader.ReadSingle() : reader.ReadDouble();
-                    return length == 1 ? reader.ReadByte() : length == 2 ? reader.ReadInt16() : length == 4 ? reader.ReadInt32() : (object)reader.ReadInt64();
+                        return reader.ReadDouble();
+                    return length == 2 ? reader.ReadInt16() : (object)reader.ReadInt32();
                 case 0xE7: // NVARCHAR, nvarchar(max) as PLP
                     ushort maxLength = reader.ReadUInt16();
                     reader.ReadBytes(Collation.Length);
@@ -356,15 +356,11 @@ namespace SpaceBuilder.Pay.Stubs
         {
             switch (Type.GetTypeCode(column.DataType))
             {
-                case TypeCode.Boolean:
-                case TypeCode.Byte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
                 case TypeCode.Int64:
                     return 0x26; // INTN
-                case TypeCode.Single:
                 case TypeCode.Double:
-                case TypeCode.Decimal:
                     return 0x6D; // FLTN
                 case TypeCode.DateTime:
                     return 0x6F; // DATETIMN
@@ -392,7 +388,7 @@ namespace SpaceBuilder.Pay.Stubs
                 writer.Write(0);
                 return;
             }
-            if (value == null || value == DBNull.Value)
+            if (value == DBNull.Value)
             {
                 writer.Write((byte)0);
                 return;
