@@ -34,7 +34,7 @@ namespace SpaceBuilder.Pay.Example
                     TradeRecord record = new TradeRecord(int.Parse(args[1]));
                     record.TradeType = Parse<TradeType>(args[2]);
                     record.PayType = Parse<PayType>(args[3]);
-                    record.Price = float.Parse(args[4], CultureInfo.InvariantCulture);
+                    record.Price = decimal.Parse(args[4], CultureInfo.InvariantCulture);
                     record.Number = int.Parse(args[5]);
                     record.TradeStatus = TradeStatus.WaitBuyerPay;
                     for (int i = 6; i < args.Length; i++)

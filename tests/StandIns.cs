@@ -16,7 +16,7 @@ namespace SpaceBuilder.Pay.Tests
         public static readonly string WebDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../web"));
         public static readonly AliPayGatewayStub Gateway = Program.Start(WebDirectory, Path.GetTempFileName());
 
-        public static TradeRecord NewTrade(int userID, TradeType tradeType, TradeStatus tradeStatus, float price)
+        public static TradeRecord NewTrade(int userID, TradeType tradeType, TradeStatus tradeStatus, decimal price)
         {
             TradeRecord record = new TradeRecord(userID);
             record.OrderNumber = "T" + Guid.NewGuid().ToString("N");

@@ -16,13 +16,13 @@ namespace SpaceBuilder.Pay.Tests
         [Fact]
         public void CreateTradeRecordStoresTheTrade()
         {
-            TradeRecord created = StandIns.NewTrade(101, TradeType.Deposit, TradeStatus.WaitBuyerPay, 12.5f);
+            TradeRecord created = StandIns.NewTrade(101, TradeType.Deposit, TradeStatus.WaitBuyerPay, 12.5m);
 
             TradeRecord stored = TradeRecords.GetTradeRecord(created.OrderNumber, false, true);
             Assert.Equal(101, stored.UserID);
             Assert.Equal(TradeType.Deposit, stored.TradeType);
             Assert.Equal(TradeStatus.WaitBuyerPay, stored.TradeStatus);
-            Assert.Equal(12.5f, stored.TradeSum);
+            Assert.Equal(12.5m, stored.TradeSum);
             Assert.Equal("seller@shop.example", stored.SellerPayAccount);
             Assert.True(stored.CreateDate > System.DateTime.Now.AddMinutes(-1));
         }
@@ -68,14 +68,16 @@ namespace SpaceBuilder.Pay.Tests
         [Fact]
         public void GetTradeRecordsFiltersSortsAndPages()
         {
-            StandIns.NewTrade(105, TradeType.Deposit, TradeStatus.TradeFinished, 1);
+            TradeRecord deposit = StandIns.NewTrade(105, TradeType.Deposit, TradeStatus.TradeFinished, 1);
             TradeRecord drawOpen = StandIns.NewTrade(105, TradeType.DrawMoney, TradeStatus.WaitBuyerPay, 1);
             TradeRecord drawClosed = StandIns.NewTrade(105, TradeType.DrawMoney, TradeStatus.TradeCanceled, 1);
             StandIns.NewTrade(106, TradeType.Deposit, TradeStatus.TradeFinished, 1);
 
             Assert.Equal(new[] { drawOpen.OrderNumber }, TradeRecords.GetTradeRecords(new TradeQuery { UserID = 105, TradeStatusGroup = TradeStatusGroup.Underway })
                 .Records.Select(r => r.OrderNumber));
-            Assert.Equal(new[] { drawClosed.OrderNumber, drawOpen.OrderNumber }, TradeRecords.GetTradeRecords(new TradeQuery { UserID = 105, TradeTypeGroup = TradeTypeGroup.Input })
+            Assert.Equal(new[] { deposit.OrderNumber }, TradeRecords.GetTradeRecords(new TradeQuery { UserID = 105, TradeTypeGroup = TradeTypeGroup.Input })
+                .Records.Select(r => r.OrderNumber));
+            Assert.Equal(new[] { drawClosed.OrderNumber, drawOpen.OrderNumber }, TradeRecords.GetTradeRecords(new TradeQuery { UserID = 105, TradeTypeGroup = TradeTypeGroup.Output })
                 .Records.Select(r => r.OrderNumber));
 
             PagingDataSet<TradeRecord> secondPage = TradeRecords.GetTradeRecords(
@@ -95,17 +97,31 @@ namespace SpaceBuilder.Pay.Tests
         [Fact]
         public void BalanceRules()
         {
-            // A deposit is credited once, when it first finishes.
-            TradeRecord deposit = StandIns.NewTrade(108, TradeType.Deposit, TradeStatus.WaitBuyerPay, 20);
+            // A deposit is credited once, to the cent, when it first finishes, even from two
+            // notices at the same time.
+            TradeRecord deposit = StandIns.NewTrade(108, TradeType.Deposit, TradeStatus.WaitBuyerPay, 19.99m);
+            TradeRecords.GetTradeRecord(deposit.OrderNumber);
+            System.Threading.Barrier barrier = new System.Threading.Barrier(2);
+            System.Threading.Tasks.Task.WaitAll(Enumerable.Range(0, 2).Select(i => System.Threading.Tasks.Task.Factory.StartNew(() =>
+            {
+                barrier.SignalAndWait();
+                TradeRecords.SetTradeStatus(deposit.OrderNumber, TradeStatus.TradeFinished, "");
+            }, System.Threading.Tasks.TaskCreationOptions.LongRunning)).ToArray());
             TradeRecords.SetTradeStatus(deposit.OrderNumber, TradeStatus.TradeFinished, "");
-            TradeRecords.SetTradeStatus(deposit.OrderNumber, TradeStatus.TradeFinished, "");
-            Assert.Equal(20, StandIns.Balance(108, "RMBMoney"));
+            Assert.Equal(19.99, StandIns.Balance(108, "RMBMoney"));
 
             // An open withdrawal reserves its amount; a cancel releases it.
             TradeRecord withdrawal = StandIns.NewTrade(109, TradeType.DrawMoney, TradeStatus.WaitBuyerPay, 5);
             Assert.Equal(5, StandIns.Balance(109, "PrepayRMBMoney"));
             TradeRecords.SetTradeStatus(withdrawal.OrderNumber, TradeStatus.TradeCanceled, "");
+            TradeRecords.SetTradeStatus(withdrawal.OrderNumber, TradeStatus.TradeCanceled, "");
             Assert.Equal(0, StandIns.Balance(109, "PrepayRMBMoney"));
+
+            // A reward income credits its seller only once it is finished.
+            StandIns.NewTrade(110, TradeType.InputForReward, TradeStatus.WaitBuyerPay, 4);
+            Assert.Equal(0, StandIns.Balance(110, "RMBMoney"));
+            StandIns.NewTrade(110, TradeType.InputForReward, TradeStatus.TradeFinished, 4);
+            Assert.Equal(4, StandIns.Balance(110, "RMBMoney"));
         }
     }
 }

@@ -155,11 +155,11 @@ namespace SpaceBuilder.Pay.Account
             set { body = value; }
         }
 
-        private float price;
+        private decimal price;
         /// <summary>
         /// 交易单价
         /// </summary>
-        public float Price
+        public decimal Price
         {
             get { return price; }
             set { price = value; }
@@ -227,7 +227,7 @@ namespace SpaceBuilder.Pay.Account
         /// <summary>
         /// 交易金额（=Number*Price）
         /// </summary>
-        public float TradeSum
+        public decimal TradeSum
         {
             get
             {
@@ -307,13 +307,14 @@ namespace SpaceBuilder.Pay.Account
         #endregion
 
         #region 方法
+        private static int orderSequence = 0;
         /// <summary>
         /// 生成交易单号
         /// </summary>
         private void GenerateOrderNumber()
         {
             DateTime time = System.DateTime.Now;
-            orderNumber = time.ToString("yyyyMMddHHmmssff");
+            orderNumber = time.ToString("yyyyMMddHHmmssff") + (System.Threading.Interlocked.Increment(ref orderSequence) % 100).ToString("00");
         }
         #endregion
     }

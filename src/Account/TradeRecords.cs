@@ -112,7 +112,7 @@ namespace SpaceBuilder.Pay.Account
                     }
                     break;
                 case TradeType.InputForReward:
-                    if (record.TradeStatus == TradeStatus.TradeFinished || record.SellerUserID != 0)
+                    if (record.TradeStatus == TradeStatus.TradeFinished && record.SellerUserID != 0)
                         UserStatisticss.ChangeRMBMoney(record.SellerUserID, record.Price * record.Number);
                     break;
             }
@@ -128,12 +128,13 @@ namespace SpaceBuilder.Pay.Account
         /// <param name="orderNumber"></param>
         /// <param name="tradeStatus"></param>
         /// <returns></returns>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void SetTradeStatus(string orderNumber, TradeStatus tradeStatus, string appendPayLog)
         {
-            // The record may come from the 5-minute cache, and the balance checks compare against
-            // its stored status, so a stale cached status can lead to a double credit or no credit
-            // at all.
-            TradeRecord record = GetTradeRecord(orderNumber);
+            // The balance checks compare against the stored status, so the record is read afresh
+            // from the database, and the method is synchronized so that two notices for one order
+            // cannot both see it unfinished.
+            TradeRecord record = GetTradeRecord(orderNumber, true, true);
 
             switch (record.TradeType)
             {
@@ -153,9 +154,10 @@ namespace SpaceBuilder.Pay.Account
                 case TradeType.DrawMoney:
                     if (record.PayType != PayType.PayInSite)
                     {
-                        // Cancelling or aborting releases the reserve without comparing the
-                        // previous status, so running this twice releases the amount twice.
-                        if(tradeStatus == TradeStatus.TradeCanceled || tradeStatus ==  TradeStatus.TradeAborted)
+                        // Cancelling or aborting releases the reserve only while the withdrawal is
+                        // still open, so a repeated or late cancel releases nothing.
+                        if((tradeStatus == TradeStatus.TradeCanceled || tradeStatus ==  TradeStatus.TradeAborted) && record.TradeStatus != TradeStatus.TradeFinished
+                            && record.TradeStatus != TradeStatus.TradeCanceled && record.TradeStatus != TradeStatus.TradeAborted)
                             UserStatisticss.ChangePrepayRMBMoney(record.UserID, -(record.Price * record.Number)); 
                         else if(record.TradeStatus != TradeStatus.TradeFinished && tradeStatus == TradeStatus.TradeFinished)
                         {
@@ -287,9 +289,9 @@ namespace SpaceBuilder.Pay.Account
                 resolver.SetParameter("seller_email", record.SellerPayAccount);
                 resolver.SetParameter("subject", record.Subject);
                 resolver.SetParameter("out_trade_no", record.OrderNumber);
-                // The price uses the current culture's ToString, so the decimal separator depends
-                // on server culture, for example 12.5 may appear as "12,5".
-                resolver.SetParameter("price", record.Price.ToString());
+                // The price is written with the invariant culture, for example "12.5", whatever the
+                // server culture.
+                resolver.SetParameter("price", record.Price.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 resolver.SetParameter("body", record.Body);
                 resolver.SetParameter("quantity", record.Number.ToString());
 

@@ -128,7 +128,7 @@ namespace SpaceBuilder.Pay.Providers
             fillItem.RelativeItemID = Convert.ToInt32(dr["RelativeItemID"]);
             fillItem.Subject = Convert.ToString(dr["Subject"]);
             fillItem.Body = Convert.ToString(dr["Body"]);
-            fillItem.Price = Convert.ToSingle(dr["Price"]);
+            fillItem.Price = Convert.ToDecimal(dr["Price"]);
             fillItem.Number = Convert.ToInt32(dr["Number"]);
             fillItem.TradeDescription = Convert.ToString(dr["TradeDescription"]);
             fillItem.TradeStatus = (SpaceBuilder.Pay.Account.TradeStatus)Convert.ToInt16(dr["TradeStatus"]);

@@ -12,7 +12,7 @@ namespace SpaceBuilder.Components
         /// <summary>
         /// 账户余额增加 amount（可为负）
         /// </summary>
-        public static void ChangeRMBMoney(int userID, float amount)
+        public static void ChangeRMBMoney(int userID, decimal amount)
         {
             ChangeMoney("wl_UserStatistics_ChangeRMBMoney", userID, amount);
         }
@@ -20,12 +20,12 @@ namespace SpaceBuilder.Components
         /// <summary>
         /// 预付（冻结）余额增加 amount（可为负）
         /// </summary>
-        public static void ChangePrepayRMBMoney(int userID, float amount)
+        public static void ChangePrepayRMBMoney(int userID, decimal amount)
         {
             ChangeMoney("wl_UserStatistics_ChangePrepayRMBMoney", userID, amount);
         }
 
-        private static void ChangeMoney(string procedure, int userID, float amount)
+        private static void ChangeMoney(string procedure, int userID, decimal amount)
         {
             Provider provider = (Provider)GlobalConfig.GetConfig().Providers["TradeRecordDataProvider"];
             using (SqlConnection connection = new SqlConnection(provider.Attributes["connectionString"]))

@@ -216,11 +216,11 @@ namespace SpaceBuilder.Pay.SqlProviders
                     // Input and Output each test a fixed list of trade types; All or any other
                     // group value adds no condition.
                     case TradeTypeGroup.Input:
-                        sbSqlWhere.AppendFormat(" and (R.TradeType = {0} or R.TradeType = {1})", (int)TradeType.DrawMoney
+                        sbSqlWhere.AppendFormat(" and (R.TradeType = {0} or R.TradeType = {1})", (int)TradeType.Deposit
                             , (int)TradeType.InputForReward);
                         break;
                     case TradeTypeGroup.Output:
-                        sbSqlWhere.AppendFormat(" and (R.TradeType = {0} or R.TradeType = {1} or R.TradeType = {2})", (int)TradeType.Deposit
+                        sbSqlWhere.AppendFormat(" and (R.TradeType = {0} or R.TradeType = {1} or R.TradeType = {2})", (int)TradeType.DrawMoney
                              , (int)TradeType.DepositForReward, (int)TradeType.OutputForReward);
                         break;
                 }
