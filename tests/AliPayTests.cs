@@ -83,10 +83,10 @@ namespace SpaceBuilder.Pay.Tests
 
         private string Notify(string orderNumber, string notifyID, string tradeStatus, bool signed)
         {
-            string fields = "notify_id=" + notifyID + "&out_trade_no=" + orderNumber + "&trade_status=" + tradeStatus;
+            string fields = "notify_id=" + notifyID + "&out_trade_no=" + orderNumber + "&subject=钱包充值&trade_status=" + tradeStatus;
             return site.Post(new NameValueCollection {
-                { "notify_id", notifyID }, { "out_trade_no", orderNumber }, { "trade_status", tradeStatus },
-                { "sign", signed ? Md5(fields + AliPayConfig.ValidCode, "gb2312") : "0" }, { "sign_type", "MD5" } });
+                { "notify_id", notifyID }, { "out_trade_no", orderNumber }, { "subject", "钱包充值" }, { "trade_status", tradeStatus },
+                { "sign", signed ? Md5(fields + AliPayConfig.ValidCode, "utf-8") : "0" }, { "sign_type", "MD5" } });
         }
 
         [Fact]
@@ -126,14 +126,14 @@ namespace SpaceBuilder.Pay.Tests
         public void ResolvePayUrlSignsTheSortedTradeFields()
         {
             TradeRecord record = new TradeRecord(204) { OrderNumber = "P204", TradeType = TradeType.Deposit, PayType = PayType.AliPay,
-                Price = 3, Number = 2, Subject = "Deposit", Body = "Wallet", SellerPayAccount = "shop@pay.example" };
+                Price = 3, Number = 2, Subject = "Wallet & more", Body = "Wallet", SellerPayAccount = "shop@pay.example" };
 
             string url = TradeRecords.ResolvePayUrl(record);
-            string fields = Regex.Match(url, @"\?(.*)&sign=").Groups[1].Value;
-            string[] pairs = fields.Split('&');
+            string[] pairs = Regex.Match(url, @"\?(.*)&sign=").Groups[1].Value.Split('&').Select(pair => System.Web.HttpUtility.UrlDecode(pair)).ToArray();
+            string fields = string.Join("&", pairs);
             Assert.Equal(pairs.OrderBy(pair => pair, StringComparer.Ordinal), pairs);
             Assert.Subset(new HashSet<string>(pairs), new HashSet<string> { "body=Wallet", "out_trade_no=P204", "price=3", "quantity=2",
-                "seller_email=shop@pay.example", "subject=Deposit" });
+                "seller_email=shop@pay.example", "subject=Wallet & more" });
             Assert.Contains("Example Community", fields);
             Assert.EndsWith("&sign=" + Md5(fields + "YOUR_ALIPAY_KEY", "utf-8") + "&sign_type=MD5", url);
 

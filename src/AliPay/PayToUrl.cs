@@ -73,12 +73,12 @@ namespace SpaceBuilder.Pay.AliPay
         {
             // The signature is the MD5 of the sorted "key=value" string with the key appended
             // directly after it, as lowercase hex.
-            string url = GetStringForSign();
+            string url = GetStringForSign(false);
             string sign = AliPayTool.GetMD5(url + ValidCode, "utf-8");
             string payurl = string.Empty;
-            // Values are joined into the URL without URL encoding, so text containing & or = in a
-            // subject or body changes the query the gateway sees.
-            payurl = "https://www.alipay.com/cooperate/gateway.do?" + url + "&sign=" + sign + "&sign_type=MD5";
+            // The sign is taken over the plain values; the URL carries them URL-encoded in utf-8,
+            // so text containing & or = in a subject or body reaches the gateway unchanged.
+            payurl = "https://www.alipay.com/cooperate/gateway.do?" + GetStringForSign(true) + "&sign=" + sign + "&sign_type=MD5";
             return payurl;
         }
 
@@ -86,7 +86,7 @@ namespace SpaceBuilder.Pay.AliPay
         /// <summary>
         /// 返回供签名使用的字符串
         /// </summary>
-        private string GetStringForSign()
+        private string GetStringForSign(bool urlEncode)
         {
             // Sorting makes the signed string independent of Hashtable order; the gateway expects
             // keys in ordinal order, for example "body=..." before "price=...".
@@ -98,7 +98,7 @@ namespace SpaceBuilder.Pay.AliPay
             foreach (string key in Parameters.Keys)
             {
                 // A null value is joined as "key=" with nothing after it.
-                ary[i] = key + "=" + (string)Parameters[key];
+                ary[i] = key + "=" + (urlEncode ? HttpUtility.UrlEncode((string)Parameters[key], System.Text.Encoding.UTF8) : (string)Parameters[key]);
                 i++;
             }
             string[] newAry = AliPayTool.SortArray(ary);

@@ -48,14 +48,13 @@ namespace SpaceBuilder.Pay.AliPay.HttpHandler
             {
                 if (context.Request.Form[sortedKeys[i]] != "" && sortedKeys[i] != "sign" && sortedKeys[i] != "sign_type")
                 {
-                    if (i == sortedKeys.Length - 1)// 拼接时，不包括最后一个&字符
-                        prestr = prestr + sortedKeys[i] + "=" + context.Request.Form[sortedKeys[i]];
-                    else
-                        prestr = prestr + sortedKeys[i] + "=" + context.Request.Form[sortedKeys[i]] + "&";
+                    if (prestr != "")// 拼接时，&字符只放在两项之间
+                        prestr = prestr + "&";
+                    prestr = prestr + sortedKeys[i] + "=" + context.Request.Form[sortedKeys[i]];
                 }
             }
 
-            string mysign = AliPayTool.GetMD5(prestr + AliPayConfig.ValidCode, "gb2312");// 验证码也要加入到验证加密串中
+            string mysign = AliPayTool.GetMD5(prestr + AliPayConfig.ValidCode, AliPayConfig.Encoding);// 验证码也要加入到验证加密串中
             string sign = context.Request.Form["sign"];
 
             orderNumber = context.Request.Form["out_trade_no"];// 获取返回的交易号供记录日志之用
@@ -115,10 +114,9 @@ namespace SpaceBuilder.Pay.AliPay.HttpHandler
                 Uri myUri = new Uri(queryUrl);
                 WebRequest myWebRequest = WebRequest.Create(myUri);
                 myWebRequest.Timeout = timeout;
-                System.IO.Stream m_Stream = myWebRequest.GetResponse().GetResponseStream();
-
-                System.IO.StreamReader reader = new System.IO.StreamReader(m_Stream);
-                strResult = reader.ReadToEnd();
+                using (WebResponse myWebResponse = myWebRequest.GetResponse())
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(myWebResponse.GetResponseStream()))
+                    strResult = reader.ReadToEnd();
             }
             catch (Exception exp)
             {
