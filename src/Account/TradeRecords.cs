@@ -7,6 +7,7 @@ using SpaceBuilder.Configuration;
 using SpaceBuilder.Pay;
 using SpaceBuilder.Pay.Providers;
 using SpaceBuilder.Pay.AliPay;
+using SpaceBuilder.Pay.AliPay.Config;
 
 namespace SpaceBuilder.Pay.Account
 {
@@ -286,25 +287,25 @@ namespace SpaceBuilder.Pay.Account
             if (record.PayType == PayType.AliPay)
             {
                 PayToUrl resolver = new PayToUrl();
-                resolver.SetParameter("seller_email", record.SellerPayAccount);
-                resolver.SetParameter("subject", record.Subject);
-                resolver.SetParameter("out_trade_no", record.OrderNumber);
+                resolver.SetParameter(PayToKeys.Seller_email, record.SellerPayAccount);
+                resolver.SetParameter(PayToKeys.Subject, record.Subject);
+                resolver.SetParameter(PayToKeys.Out_trade_no, record.OrderNumber);
                 // The price is written with the invariant culture, for example "12.5", whatever the
                 // server culture.
-                resolver.SetParameter("price", record.Price.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                resolver.SetParameter("body", record.Body);
-                resolver.SetParameter("quantity", record.Number.ToString());
+                resolver.SetParameter(PayToKeys.Price, record.Price.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                resolver.SetParameter(PayToKeys.Body, record.Body);
+                resolver.SetParameter(PayToKeys.Quantity, record.Number.ToString());
 
                 switch (record.TradeType)
                 {
                     case TradeType.Deposit:
-                        resolver.SetParameter("buyer_msg", "请尽快到支付宝进行收货确认，只有确认收货后，您在 " + SiteSettingsManager.GetSiteSettings().SiteName + " 的账户才能充值");
+                        resolver.SetParameter(PayToKeys.Buyer_msg, "请尽快到支付宝进行收货确认，只有确认收货后，您在 " + SiteSettingsManager.GetSiteSettings().SiteName + " 的账户才能充值");
                         break;
                     case TradeType.DepositForReward:
-                        resolver.SetParameter("buyer_msg", "请尽快到支付宝进行收货确认，只有确认收货后，您的悬赏才能正式发布");
+                        resolver.SetParameter(PayToKeys.Buyer_msg, "请尽快到支付宝进行收货确认，只有确认收货后，您的悬赏才能正式发布");
                         break;
                     case TradeType.DrawMoney:
-                        resolver.SetParameter("buyer_msg", "请尽快到支付宝进行该订单的发货，只有发货后，您的提现金额才能到达您的支付宝账户");
+                        resolver.SetParameter(PayToKeys.Buyer_msg, "请尽快到支付宝进行该订单的发货，只有发货后，您的提现金额才能到达您的支付宝账户");
                         break;
                     case TradeType.OutputForReward:
                     case TradeType.InputForReward:

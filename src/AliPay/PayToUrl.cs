@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Web;
 using TunyNet.Utils;
+using SpaceBuilder.Pay.AliPay.Config;
 
 namespace SpaceBuilder.Pay.AliPay
 {
@@ -20,11 +21,11 @@ namespace SpaceBuilder.Pay.AliPay
             parameters = new Hashtable();
             // The constructor sets the fixed gateway fields; callers override per-trade values
             // with SetParameter, which replaces existing keys instead of throwing on duplicates.
-            SetParameter("service", "create_digital_goods_trade_p");
-            SetParameter("partner", "YOUR_ALIPAY_PARTNER_ID");
-            SetParameter("notify_url", "http://pay.mysite.example/Pay/AliPayNotify.aspx");
-            SetParameter("_input_charset", "utf-8");
-            SetParameter("seller_email", "seller@mysite.example");
+            SetParameter(PayToKeys.Service, "create_digital_goods_trade_p");
+            SetParameter(PayToKeys.Partner, "YOUR_ALIPAY_PARTNER_ID");
+            SetParameter(PayToKeys.Notify_url, "http://pay.mysite.example/Pay/AliPayNotify.aspx");
+            SetParameter(PayToKeys.Input_charset, AliPayConfig.Encoding);
+            SetParameter(PayToKeys.Seller_email, "seller@mysite.example");
         }
         /// <summary>
         /// 用于串连成数据的表
@@ -74,11 +75,11 @@ namespace SpaceBuilder.Pay.AliPay
             // The signature is the MD5 of the sorted "key=value" string with the key appended
             // directly after it, as lowercase hex.
             string url = GetStringForSign(false);
-            string sign = AliPayTool.GetMD5(url + ValidCode, "utf-8");
+            string sign = AliPayTool.GetMD5(url + ValidCode, AliPayConfig.Encoding);
             string payurl = string.Empty;
             // The sign is taken over the plain values; the URL carries them URL-encoded in utf-8,
             // so text containing & or = in a subject or body reaches the gateway unchanged.
-            payurl = "https://www.alipay.com/cooperate/gateway.do?" + GetStringForSign(true) + "&sign=" + sign + "&sign_type=MD5";
+            payurl = AliPayConfig.PayToUrlPrefix + GetStringForSign(true) + "&sign=" + sign + "&sign_type=" + AliPayConfig.Sign_type;
             return payurl;
         }
 

@@ -57,7 +57,7 @@ namespace SpaceBuilder.Pay.AliPay.HttpHandler
             string mysign = AliPayTool.GetMD5(prestr + AliPayConfig.ValidCode, AliPayConfig.Encoding);// 验证码也要加入到验证加密串中
             string sign = context.Request.Form["sign"];
 
-            orderNumber = context.Request.Form["out_trade_no"];// 获取返回的交易号供记录日志之用
+            orderNumber = context.Request.Form[PayToKeys.Out_trade_no];// 获取返回的交易号供记录日志之用
             if (mysign == sign && responseTxt == "true")
             {
                 string trade_status = context.Request.Form["trade_status"];
