@@ -166,14 +166,14 @@ namespace SpaceBuilder.Pay.SqlProviders
                 // not yet committed or later rolled back; it only selects order numbers, and the
                 // procedure is expected to page them and return the full rows.
                 System.Text.StringBuilder sbSqlPopulateDynamic = new System.Text.StringBuilder("SET Transaction Isolation Level Read UNCOMMITTED ");
-                System.Text.StringBuilder sbSql1 = new System.Text.StringBuilder(" select ");
+                System.Text.StringBuilder sbSqlSelect = new System.Text.StringBuilder(" select ");
 
                 // Top n applies only when paging is ignored, so the result is capped at PageSize
                 // rows instead of being cut into pages.
                 if (query.IgnorePaging)
-                    sbSql1.AppendFormat(" Top {0} ", query.PageSize);
+                    sbSqlSelect.AppendFormat(" Top {0} ", query.PageSize);
 
-                sbSql1.Append(" R.OrderNumber ");
+                sbSqlSelect.Append(" R.OrderNumber ");
 
                 System.Text.StringBuilder sbSqlFrom = new System.Text.StringBuilder(" FROM " + databaseOwner + ".wl_UserTradeRecords R ");
                 // "1 = 1" lets every filter below start with " and " without tracking whether it
@@ -242,7 +242,7 @@ namespace SpaceBuilder.Pay.SqlProviders
                         break;
                 }
 
-                sbSqlPopulateDynamic.Append(sbSql1.ToString());
+                sbSqlPopulateDynamic.Append(sbSqlSelect.ToString());
                 sbSqlPopulateDynamic.Append(sbSqlFrom.ToString());
                 sbSqlPopulateDynamic.Append(sbSqlWhere.ToString());
                 sbSqlPopulateDynamic.Append(sbSqlOrder.ToString());
