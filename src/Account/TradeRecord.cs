@@ -313,8 +313,7 @@ namespace SpaceBuilder.Pay.Account
         /// </summary>
         private void GenerateOrderNumber()
         {
-            DateTime time = System.DateTime.Now;
-            orderNumber = time.ToString("yyyyMMddHHmmssff") + (System.Threading.Interlocked.Increment(ref orderSequence) % 100).ToString("00");
+            orderNumber = DateTime.Now.ToString("yyyyMMddHHmmssff") + (System.Threading.Interlocked.Increment(ref orderSequence) % 100).ToString("00");
         }
         #endregion
     }

@@ -74,13 +74,11 @@ namespace SpaceBuilder.Pay.AliPay
         {
             // The signature is the MD5 of the sorted "key=value" string with the key appended
             // directly after it, as lowercase hex.
-            string url = GetStringForSign(false);
-            string sign = AliPayTool.GetMD5(url + ValidCode, AliPayConfig.Encoding);
-            string payurl = string.Empty;
+            string stringForSign = GetStringForSign(false);
+            string sign = AliPayTool.GetMD5(stringForSign + ValidCode, AliPayConfig.Encoding);
             // The sign is taken over the plain values; the URL carries them URL-encoded in utf-8,
             // so text containing & or = in a subject or body reaches the gateway unchanged.
-            payurl = AliPayConfig.PayToUrlPrefix + GetStringForSign(true) + "&sign=" + sign + "&sign_type=" + AliPayConfig.Sign_type;
-            return payurl;
+            return AliPayConfig.PayToUrlPrefix + GetStringForSign(true) + "&sign=" + sign + "&sign_type=" + AliPayConfig.Sign_type;
         }
 
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Net;
 using System.Web;
 using SpaceBuilder.Pay.AliPay.Config;
@@ -39,9 +38,7 @@ namespace SpaceBuilder.Pay.AliPay.HttpHandler
             string queryUrl = AliPayConfig.NotifyQueryUrlPrefix + "&partner=" + AliPayConfig.Partner + "&notify_id=" + HttpUtility.UrlEncode(context.Request.Form["notify_id"]);
             string responseTxt = Get_Http(queryUrl, 60000);
 
-            NameValueCollection NVC = context.Request.Form;
-            string[] requestKeys = NVC.AllKeys;
-            string[] sortedKeys = AliPayTool.SortArray(requestKeys);
+            string[] sortedKeys = AliPayTool.SortArray(context.Request.Form.AllKeys);
 
             string prestr = "";
             for (int i = 0; i < sortedKeys.Length; i++)
